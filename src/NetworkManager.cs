@@ -29,6 +29,7 @@ namespace CALDAVO
             this.found = found;
         }
     }
+    public delegate void ScanUpdateHandler(object sender, ScanUpdateArgs e);
     public class NetworkManager
     {
         static private ConcurrentBag<String> _IXSAVIOServerAddressList = new ConcurrentBag<string>();

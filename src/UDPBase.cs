@@ -14,6 +14,15 @@ namespace CALDAVO
         protected UDPBase() { this.UDP = new UdpClient(); }
 
         /// <summary>
+        /// One received datagram: its decoded text and who sent it.
+        /// </summary>
+        public class Received
+        {
+            public string Message;
+            public System.Net.IPEndPoint Sender;
+        }
+
+        /// <summary>
         /// Waits for one datagram and decodes it as ASCII, so bytes above 127 become '?'.
         /// </summary>
         public async Task<Received> Receive()
