@@ -59,6 +59,7 @@ namespace CALDAVO
             Manager = new NetworkManager(settings.DesktopPort);
             Manager.OnScanned += Manager_OnScanned;
             btConnect.Click += BtConnect_Click;
+            btClose.Click += delegate { this.Close(); };
             this.Loaded += MainWindow_Loaded;
             txtPIN.KeyDown += TxtPIN_KeyDown;
             ScanNetwork();

@@ -8,6 +8,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -83,6 +84,7 @@ namespace CALDAVO
                 _IXSAVIOServerAddressList.TryTake(out tmpCrap);
             }
 
+            int scanned = 0;
             List<String> rang = GetNetworkRange();
             foreach (String ip in rang)
             {
@@ -115,6 +117,7 @@ namespace CALDAVO
 
                                 _IXSAVIOServerAddressList.Add(reply.Address.ToString());
                             }
+                            OnScanned?.Invoke(this, new ScanUpdateArgs(Interlocked.Increment(ref scanned), _IXSAVIOServerAddressList.Count));
 
                         }
                     }));
