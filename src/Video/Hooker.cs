@@ -50,6 +50,7 @@ namespace CALDAVO.Video
             {
                 image.Save($"C:\\TestFootage\\look-ma{incrementor}.bmp");
             }
+            image.Dispose();
         }
 
 
@@ -58,6 +59,7 @@ namespace CALDAVO.Video
             System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
             var bitmap = new System.Drawing.Bitmap(width, height, (width * 3 + 3) / 4 * 4, System.Drawing.Imaging.PixelFormat.Format24bppRgb, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(data, 0));
             var finalBmp = (System.Drawing.Bitmap)bitmap.Clone();
+            bitmap.Dispose();
             handle.Free();
             return finalBmp;
         }
