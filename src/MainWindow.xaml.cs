@@ -155,6 +155,12 @@ namespace CALDAVO
                     disconnect.Show();
                     txtPIN.Text = "";
                 }
+                else
+                {
+                    client = null;
+                    System.Windows.MessageBox.Show("Unable to connect to a server, Please ensure your pin is correct and that the server is turned on and running");
+                    this.Show();
+                }
             }
             else
             {
