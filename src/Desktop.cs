@@ -147,7 +147,7 @@ namespace CALDAVO
                             }
                             else
                             {
-                                DrawIconEx(hdc, cursorX, cursorY, pci.hCursor, 0, 0, 0, IntPtr.Zero, DI_NORMAL);
+                                DrawIconEx(hdc, cursorX - icInfo.xHotspot, cursorY - icInfo.yHotspot, pci.hCursor, 0, 0, 0, IntPtr.Zero, DI_NORMAL);
                             }
                            
                             // The HDC must be released before the Graphics object is used again or
