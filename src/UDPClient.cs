@@ -429,7 +429,7 @@ namespace CALDAVO
 
             bool result = false;
 
-            Task.Run(async () =>
+            Task handshake = Task.Run(async () =>
             {
                 Received response = await Receive();
                 string[] data = Split(response.Message);
@@ -450,7 +450,12 @@ namespace CALDAVO
                 {
                     result = false;
                 }
-            }).Wait(100);
+            });
+            if (!handshake.Wait(settings.PingTimeout))
+            {
+                //no answer in time: closing the socket ends the pending receive
+                UDP.Close();
+            }
             return result;
         }
 

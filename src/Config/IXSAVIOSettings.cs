@@ -18,7 +18,7 @@ namespace CALDAVO.Config
         public int AudioPort { get; set; } = 32124;
 
         /// <summary>
-        /// Milliseconds each ping of the network scan waits for a reply.
+        /// Milliseconds each ping of the network scan, and the PIN handshake, waits for a reply.
         /// </summary>
         public int PingTimeout { get; set; } = 500;
 
