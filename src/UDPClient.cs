@@ -168,6 +168,7 @@ namespace CALDAVO
             }
             else
             {
+                resize = false;
                 bmHeight = height;
                 bmWidth = width;
             }
@@ -202,11 +203,12 @@ namespace CALDAVO
             screenTexture = new Texture2D(device, textureDesc);
             smallerscreenTexture = new Texture2D(device, smallerTextureDesc);
             smallerTextureView = new ShaderResourceView(device, smallerscreenTexture);
+            bool accessLost = false;
             try
             {
                 using (var duplicatedOutput = output1.DuplicateOutput(device))
                 {
-                    while (sharingDesktop)
+                    while (sharingDesktop && !accessLost)
                     {
                         Task.Run(async () =>
                         {
@@ -222,6 +224,8 @@ namespace CALDAVO
                                     Trace.TraceError(e.Message);
                                     Trace.TraceError(e.StackTrace);
                                 }
+                                //a mode change or a desktop switch loses access: everything is made anew below
+                                accessLost = e.ResultCode.Code == SharpDX.DXGI.ResultCode.AccessLost.Result.Code;
                             }
                         }).Wait();
                     }
@@ -230,6 +234,10 @@ namespace CALDAVO
             finally
             {
                 ReleaseDX11Resources();
+            }
+            if (accessLost && sharingDesktop)
+            {
+                StartScreenshare();
             }
         }
 
@@ -246,8 +254,13 @@ namespace CALDAVO
 
             while (!gotFrame)
             {
-                //try to get frame
-                gotFrame = duplicatedOutput.TryAcquireNextFrame(1, out duplicateFrameInformation, out screenResource).Success;
+                //try to get frame; a failure other than a wait timeout, such as lost access, is thrown
+                Result result = duplicatedOutput.TryAcquireNextFrame(1, out duplicateFrameInformation, out screenResource);
+                if (result.Code != SharpDX.DXGI.ResultCode.WaitTimeout.Result.Code)
+                {
+                    result.CheckError();
+                }
+                gotFrame = result.Success;
             }
 
             if (resize)
@@ -325,6 +338,8 @@ namespace CALDAVO
         {
             adapter.Dispose();
             screenTexture.Dispose();
+            smallerTextureView.Dispose();
+            smallerscreenTexture.Dispose();
             device.Dispose();
             output.Dispose();
             output1.Dispose();
