@@ -21,7 +21,7 @@ namespace CALDAVO
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// The save to disk
+        /// Whether the shared sound is also written to a file beside the program
         /// </summary>
         private const bool SAVE_TO_DISK = false;
         /// <summary>
@@ -32,7 +32,7 @@ namespace CALDAVO
         /// <summary>
         /// To alert the user of when things are happening
         /// </summary>
-        private System.Windows.Forms.NotifyIcon ni = new System.Windows.Forms.NotifyIcon();
+        private System.Windows.Forms.NotifyIcon notifyIcon;
 
         /// <summary>
         /// The disconnect
@@ -63,9 +63,9 @@ namespace CALDAVO
             this.Loaded += MainWindow_Loaded;
             txtPIN.KeyDown += TxtPIN_KeyDown;
             ScanNetwork();
-            string current = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "C.ico");
-            ni = new System.Windows.Forms.NotifyIcon() { Icon = new System.Drawing.Icon(current), Visible = true };
-            ni.Click += delegate (object sender, EventArgs args)
+            string iconPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "C.ico");
+            notifyIcon = new System.Windows.Forms.NotifyIcon() { Icon = new System.Drawing.Icon(iconPath), Visible = true };
+            notifyIcon.Click += delegate (object sender, EventArgs args)
             {
                 ((System.Windows.Controls.ContextMenu)this.FindResource("NotifierContextMenu")).IsOpen = true;
             };
@@ -104,7 +104,7 @@ namespace CALDAVO
             ScanNetwork();
         }
         /// <summary>
-        /// Connects to the server instance if possibe.
+        /// Connects to the server instance if possible.
         /// If not, handle any errors and display these to the client.
         /// </summary>
         private void Connect()
@@ -148,7 +148,7 @@ namespace CALDAVO
                 if (client.Setup(serverAddress))
                 {
                     client.Listen();
-                    client.SetupAudio(serverAddress, settings.AudioPort, false);
+                    client.SetupAudio(serverAddress, settings.AudioPort, SAVE_TO_DISK);
                     client.Send("Permission");
                     client.Send("Starting");
                     disconnect = new Disconnect(this);
@@ -230,21 +230,21 @@ namespace CALDAVO
 
         private void Settings(object sender, RoutedEventArgs e)
         {
-            Settings settings = new Settings();
-            settings.Show();
+            Settings settingsWindow = new Settings();
+            settingsWindow.Show();
         }
 
         /// <summary>
-        /// Windoes the closing.
+        /// Handles the Closing event of the window.
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="System.ComponentModel.CancelEventArgs"/> instance containing the event data.</param>
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             this.Disconnect();
-            ni.Icon = null;
-            ni.Visible = false;
-            ni.Dispose();
+            notifyIcon.Icon = null;
+            notifyIcon.Visible = false;
+            notifyIcon.Dispose();
             System.Windows.Application.Current.Shutdown();
         }
     }
