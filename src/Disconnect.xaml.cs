@@ -16,8 +16,7 @@ namespace CALDAVO
     public partial class Disconnect : Window
     {
         /// <summary>
-        /// Bar height in pixels when hovered (SHOWN) and when collapsed (HIDDEN); Leave uses the
-        /// literal 5 instead of HIDDEN.
+        /// Bar height in pixels when hovered (SHOWN) and when collapsed (HIDDEN).
         /// </summary>
         private const double SHOWN = 40, HIDDEN = 5;
         public MainWindow Main;
@@ -42,7 +41,7 @@ namespace CALDAVO
         void Leave(object sender, System.Windows.Input.MouseEventArgs e)
         {
             this.Background = BAR;
-            this.Height = 5;
+            this.Height = Disconnect.HIDDEN;
             System.Windows.Media.BrushConverter converter = new System.Windows.Media.BrushConverter();
             lblDisconnect.Background = (System.Windows.Media.Brush)converter.ConvertFrom("#FF9D1F1F");
 
@@ -57,10 +56,9 @@ namespace CALDAVO
         {
             this.Background = BACKGROUND; 
             this.Height = Disconnect.SHOWN;
-            System.Windows.Media.BrushConverter converter = new System.Windows.Media.BrushConverter();
-            ImageBrush mimageBrush = new ImageBrush();
-            mimageBrush.ImageSource = new BitmapImage(new Uri("pack://application:,,,/Resource/Image/disconnect-btn.png", UriKind.Absolute));
-            lblDisconnect.Background = (System.Windows.Media.Brush)mimageBrush;
+            ImageBrush imageBrush = new ImageBrush();
+            imageBrush.ImageSource = new BitmapImage(new Uri("pack://application:,,,/Resource/Image/disconnect-btn.png", UriKind.Absolute));
+            lblDisconnect.Background = imageBrush;
         }
 
         /// <summary>
@@ -83,9 +81,9 @@ namespace CALDAVO
         /// </summary>
         private void Disconnect_Loaded(object sender, RoutedEventArgs e)
         {
-            Rect screens = SystemParameters.WorkArea;
-            this.Left = screens.Width / 2 - this.Width / 2;
-            this.Top = screens.Top;
+            Rect workArea = SystemParameters.WorkArea;
+            this.Left = workArea.Width / 2 - this.Width / 2;
+            this.Top = workArea.Top;
 
             // This wait blocks the UI thread for 500 ms before the bar collapses to its hidden
             // height.
