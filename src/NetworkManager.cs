@@ -76,19 +76,17 @@ namespace CALDAVO
         /// </summary>
         public void ScanNetwork()
         {
-            String myIpRange;
             // A ConcurrentBag has no Clear in this framework, so items are taken out one by one.
             while (!_IXSAVIOServerAddressList.IsEmpty)
             {
-                String tmpCrap;
-                _IXSAVIOServerAddressList.TryTake(out tmpCrap);
+                String discarded;
+                _IXSAVIOServerAddressList.TryTake(out discarded);
             }
 
             int scanned = 0;
-            List<String> rang = GetNetworkRange();
-            foreach (String ip in rang)
+            List<String> networkRanges = GetNetworkRange();
+            foreach (String ip in networkRanges)
             {
-                myIpRange = ip;
                 string partialAddress = ip + ".";
                 PingOptions po = new PingOptions(ttl, true);
                 ASCIIEncoding encoding = new ASCIIEncoding();
@@ -109,10 +107,10 @@ namespace CALDAVO
                         {
                             // The octet comes from nextIp, not the loop variable, so tasks are not
                             // tied to their creation order.
-                            string address = partialAddress + (nextIp).ToString();
+                            string address = partialAddress + nextIp.ToString();
                             PingReply reply = await p.SendPingAsync(address, settings.PingTimeout, data, po);
 
-                            if ((int)reply.Status == (int)IPStatus.Success)
+                            if (reply.Status == IPStatus.Success)
                             {
 
                                 _IXSAVIOServerAddressList.Add(reply.Address.ToString());
