@@ -352,7 +352,7 @@ namespace CALDAVO
         /// <returns>ImageCodecInfo.</returns>
         private ImageCodecInfo GetEncoder(ImageFormat format)
         {
-            foreach (ImageCodecInfo codec in ImageCodecInfo.GetImageDecoders())
+            foreach (ImageCodecInfo codec in ImageCodecInfo.GetImageEncoders())
             {
                 if (codec.FormatID == format.Guid)
                 {
