@@ -52,7 +52,7 @@ namespace CALDAVO
         /// <summary>
         /// The audio broadcast.
         /// </summary>
-        private Audio.Broadcast broadcast;
+        private Broadcast broadcast;
 
         /// <summary>
         /// The main window, locally called to disconnect
@@ -69,7 +69,7 @@ namespace CALDAVO
         private Texture2DDescription textureDesc;
         private Texture2DDescription smallerTextureDesc;
         private Texture2D screenTexture;
-        private Texture2D smallerscreenTexture;
+        private Texture2D smallerScreenTexture;
         private ShaderResourceView smallerTextureView;
 
         /// <summary>
@@ -201,8 +201,8 @@ namespace CALDAVO
                 Usage = ResourceUsage.Default
             };
             screenTexture = new Texture2D(device, textureDesc);
-            smallerscreenTexture = new Texture2D(device, smallerTextureDesc);
-            smallerTextureView = new ShaderResourceView(device, smallerscreenTexture);
+            smallerScreenTexture = new Texture2D(device, smallerTextureDesc);
+            smallerTextureView = new ShaderResourceView(device, smallerScreenTexture);
             bool accessLost = false;
             try
             {
@@ -267,11 +267,11 @@ namespace CALDAVO
             {
                 using (Texture2D screenTexture2D = screenResource.QueryInterface<Texture2D>())
                 {
-                    device.ImmediateContext.CopySubresourceRegion(screenTexture2D, 0, null, smallerscreenTexture, 0, 0, 0, 0);
+                    device.ImmediateContext.CopySubresourceRegion(screenTexture2D, 0, null, smallerScreenTexture, 0, 0, 0, 0);
                 }
 
                 device.ImmediateContext.GenerateMips(smallerTextureView);
-                device.ImmediateContext.CopySubresourceRegion(smallerscreenTexture, 1, null, screenTexture, 0, 0, 0, 0);
+                device.ImmediateContext.CopySubresourceRegion(smallerScreenTexture, 1, null, screenTexture, 0, 0, 0, 0);
             }
             else
             {
@@ -302,7 +302,7 @@ namespace CALDAVO
                     destPtr = IntPtr.Add(destPtr, mapDest.Stride);
                 }
 
-                //// Release source and dest locks
+                // Release source and dest locks
                 bitmap.UnlockBits(mapDest);
                 device.ImmediateContext.UnmapSubresource(screenTexture, 0);
                 desktop.DrawMouseOverDesktopBitmap(bitmap, resize);
@@ -321,7 +321,7 @@ namespace CALDAVO
                     bitmap.Save(stream, imageEncoder, imageEncoderParameters);
 
                     //send Size header
-                    Send("Size|" + stream.Length.ToString() + "");
+                    Send("Size|" + stream.Length);
 
                     //send image buffer
                     SendStream(stream);
@@ -339,7 +339,7 @@ namespace CALDAVO
             adapter.Dispose();
             screenTexture.Dispose();
             smallerTextureView.Dispose();
-            smallerscreenTexture.Dispose();
+            smallerScreenTexture.Dispose();
             device.Dispose();
             output.Dispose();
             output1.Dispose();
@@ -428,8 +428,8 @@ namespace CALDAVO
         /// <returns>System.String[].</returns>
         public string[] Split(string item)
         {
-            string[] seperators = { "|", "~" };
-            return item.Split(seperators, StringSplitOptions.RemoveEmptyEntries);
+            string[] separators = { "|", "~" };
+            return item.Split(separators, StringSplitOptions.RemoveEmptyEntries);
 
         }
 
@@ -485,7 +485,7 @@ namespace CALDAVO
             {
                 while (_connected)
                 {
-                    UDPBase.Received received = await Receive();
+                    Received received = await Receive();
 
                     incomingMessage.Content = received.Message;
 
@@ -521,13 +521,10 @@ namespace CALDAVO
 
             sharingDesktop = false;
             response.Content = "Connection Closed";
-            if (this != null)
-            {
-                toSend.Content = "End|Session";
-                SendMessage();
-                _connected = false;
-                UDP.Close();
-            }
+            toSend.Content = "End|Session";
+            SendMessage();
+            _connected = false;
+            UDP.Close();
 
             DisconnectAudio();
 
