@@ -17,15 +17,15 @@ namespace CALDAVO
 
         private static Rectangle ALL_SCREEN_BOUNDS, PRIMARY_BOUNDS, ScreenBounds;
 
-        public Desktop(Boolean AllScreens)
+        public Desktop(Boolean allScreens)
         {
-            Setup(AllScreens);
+            Setup(allScreens);
         }
 
-        private void Setup(Boolean AllScreens)
+        private void Setup(Boolean allScreens)
         {
             SetBounds();
-            SetScreen(AllScreens);
+            SetScreen(allScreens);
         }
 
         private void SetBounds()
@@ -43,9 +43,9 @@ namespace CALDAVO
         /// ScreenBounds is static, so the most recently built Desktop decides the offset for all
         /// instances.
         /// </summary>
-        private void SetScreen(Boolean AllScreens)
+        private void SetScreen(Boolean allScreens)
         {
-            if (AllScreens)
+            if (allScreens)
             {
                 ScreenBounds = ALL_SCREEN_BOUNDS;
             }
@@ -206,7 +206,7 @@ namespace CALDAVO
             public static extern IntPtr GetDC(IntPtr ptr);
 
             [DllImport("user32.dll")]
-            public static extern int GetSystemMetrics(int abc);
+            public static extern int GetSystemMetrics(int nIndex);
 
             [DllImport("user32.dll", CharSet = CharSet.Auto)]
             public static extern bool DestroyIcon(IntPtr handle);
