@@ -1,4 +1,3 @@
-using CALDAVO.Video;
 using System;
 
 namespace CALDAVO.Video
